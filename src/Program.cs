@@ -69,6 +69,8 @@ namespace COApp
                 // manual loop takes over.
                 _connection.Closed += () =>
                 {
+                    SignalRStatus?.Invoke("Mất kết nối");
+
                     if (!_manualDisconnect && !_shutdownRequested)
                     {
                         StartReconnect();
@@ -77,12 +79,14 @@ namespace COApp
 
                 _connection.Reconnecting += () =>
                 {
+                    SignalRStatus?.Invoke("Đang kết nối lại...");
                 };
 
                 // The server loses its registrations across a reconnect, so the id and serials are
                 // sent again.
                 _connection.Reconnected += async () =>
                 {
+                    SignalRStatus?.Invoke("Đã kết nối lại");
                     await RegisterAppAgain();
                 };
 
@@ -213,6 +217,7 @@ namespace COApp
 
                     if (IsConnected)
                     {
+                        SignalRStatus?.Invoke("Đã kết nối lại");
                         break;
                     }
                 }

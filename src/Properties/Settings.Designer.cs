@@ -41,5 +41,32 @@ namespace COApp.Properties {
                 return ((string)(this["E_invoiceCA2_service78_bak_WSHoadonCA2"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("18686")]
+        public int LocalSignPort {
+            get {
+                return ((int)(this["LocalSignPort"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("coapp-local-sign")]
+        public string LocalSignToken {
+            get {
+                return ((string)(this["LocalSignToken"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://service78.galnerel.example/")]
+        public string SignalRUrl {
+            get {
+                return ((string)(this["SignalRUrl"]));
+            }
+        }
     }
 }
