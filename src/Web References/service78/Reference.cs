@@ -18,6 +18,22 @@ namespace COApp.service78 {
         public WSHoadonCA2() {
             this.Url = global::COApp.Properties.Settings.Default.E_invoiceCA2_service78_WSHoadonCA2;
         }
-
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/GetSignData", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string GetSignData(string serial, string signType) {
+            object[] results = this.Invoke("GetSignData", new object[] {
+                        serial,
+                        signType});
+            return ((string)(results[0]));
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/SendSignedData", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string SendSignedData(string serial, string signType, string signedXml) {
+            object[] results = this.Invoke("SendSignedData", new object[] {
+                        serial,
+                        signType,
+                        signedXml});
+            return ((string)(results[0]));
+        }
     }
 }
