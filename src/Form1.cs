@@ -30,7 +30,7 @@ namespace COApp
             // The local endpoint gives no sign type.
             _localSignServer.SignRequestReceived += serial => OnSignRequest(serial, "");
             _signalR.SignRequestReceived += OnSignRequest;
-            _signalR.SignalRStatus += status => RunOnUi(() => lblStatus.Text = status);
+            _signalR.SignalRStatus += ShowStatus;
         }
 
         private async void Form1_Load(object sender, EventArgs e)
@@ -56,12 +56,11 @@ namespace COApp
 
         private async Task ConnectSignalR()
         {
-            lblStatus.Text = "Đang kết nối...";
+            ShowStatus("Đang kết nối " + Settings.Default.SignalRUrl);
 
             bool connected = await _signalR.ConnectAsync(Settings.Default.SignalRUrl, _clientId, _serials);
 
-            lblStatus.Text = connected ? "Đã kết nối" : "Không kết nối được";
-            Log(lblStatus.Text + ": " + Settings.Default.SignalRUrl);
+            ShowStatus(connected ? "Đã kết nối" : "Không kết nối được");
         }
 
         /// <summary>
@@ -229,7 +228,7 @@ namespace COApp
         private void btnDisconnect_Click(object sender, EventArgs e)
         {
             _signalR.Disconnect();
-            lblStatus.Text = "Đã ngắt kết nối";
+            ShowStatus("Đã ngắt kết nối");
         }
 
         private async void btnRefresh_Click(object sender, EventArgs e)
@@ -251,6 +250,13 @@ namespace COApp
         {
             _signalR.DisconnectForExit();
             _localSignServer.Stop();
+        }
+
+        /// <summary>The hub connection's state, in the status line and the log.</summary>
+        private void ShowStatus(string status)
+        {
+            RunOnUi(() => lblStatus.Text = status);
+            Log(status);
         }
 
         private void Log(string message)
