@@ -6,19 +6,17 @@ using System.Linq;
 using System.Net;
 using System.Security;
 using System.Text;
-using System.Threading;
 using System.Xml;
 
 namespace Stubs
 {
-    public class InvoiceService
+    public class InvoiceService : LoopbackServer
     {
         private const string Tempuri = "http://tempuri.org/";
 
         /// <summary>The primary and the backup share one folder, so one lock serves both.</summary>
         private static readonly object _inboxLock = new object();
 
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _inbox;
         private readonly string _outbox;
 
@@ -26,59 +24,37 @@ namespace Stubs
         {
             _inbox = Directory.CreateDirectory(Path.Combine(folder, "inbox")).FullName;
             _outbox = Directory.CreateDirectory(Path.Combine(folder, "outbox")).FullName;
-
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Start(port);
         }
 
-        public void Stop()
+        protected override void Handle(HttpListenerContext context)
         {
-            _listener.Close();
-        }
+            var envelope = new XmlDocument();
+            envelope.Load(context.Request.InputStream);
+            XmlNode call = envelope.SelectSingleNode("//*[local-name()='Body']/*");
+            string method = call?.LocalName;
 
-        private void Serve()
-        {
-            while (true)
+            if (method != "GetSignData" && method != "SendSignedData")
             {
-                HttpListenerContext context;
-
-                try
-                {
-                    context = _listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                var envelope = new XmlDocument();
-                envelope.Load(context.Request.InputStream);
-                XmlNode call = envelope.SelectSingleNode("//*[local-name()='Body']/*");
-                string method = call?.LocalName;
-
-                if (method != "GetSignData" && method != "SendSignedData")
-                {
-                    context.Response.StatusCode = 400;
-                    context.Response.Close();
-                    continue;
-                }
-
-                string result = method == "GetSignData"
-                    ? GetSignData()
-                    : SendSignedData(call["serial", Tempuri]?.InnerText, call["signedXml", Tempuri]?.InnerText);
-
-                byte[] bytes = Encoding.UTF8.GetBytes(
-                    "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
-                    "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
-                    $"<{method}Response xmlns=\"{Tempuri}\"><{method}Result>{SecurityElement.Escape(result)}</{method}Result></{method}Response>" +
-                    "</soap:Body></soap:Envelope>");
-
-                context.Response.ContentType = "text/xml; charset=utf-8";
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.StatusCode = 400;
                 context.Response.Close();
+                return;
             }
+
+            string result = method == "GetSignData"
+                ? GetSignData()
+                : SendSignedData(call["serial", Tempuri]?.InnerText, call["signedXml", Tempuri]?.InnerText);
+
+            byte[] bytes = Encoding.UTF8.GetBytes(
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+                $"<{method}Response xmlns=\"{Tempuri}\"><{method}Result>{SecurityElement.Escape(result)}</{method}Result></{method}Response>" +
+                "</soap:Body></soap:Envelope>");
+
+            context.Response.ContentType = "text/xml; charset=utf-8";
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
         }
 
         /// <summary>The next XML file waiting in the inbox, handed out once; empty when none is left.</summary>

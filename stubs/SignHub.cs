@@ -14,7 +14,7 @@ using System.Threading;
 
 namespace Stubs
 {
-    public class SignHub
+    public class SignHub : LoopbackServer
     {
         public class Registration
         {
@@ -23,8 +23,6 @@ namespace Stubs
             public string MachineName;
             public string Ip;
         }
-
-        private readonly HttpListener _listener = new HttpListener();
 
         /// <summary>Keyed by connection token.</summary>
         public readonly ConcurrentDictionary<string, Registration> Registrations =
@@ -37,72 +35,56 @@ namespace Stubs
 
         public SignHub(int port)
         {
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Start(port);
         }
 
-        public void Stop()
+        public override void Stop()
         {
             foreach (HttpListenerResponse stream in _streams.Values)
                 stream.Abort();
 
-            _listener.Close();
+            base.Stop();
         }
 
-        private void Serve()
+        protected override void Handle(HttpListenerContext context)
         {
-            while (true)
+            string token = context.Request.QueryString["connectionToken"] ?? "";
+
+            switch (context.Request.Url.Segments.Last())
             {
-                HttpListenerContext context;
-
-                try
-                {
-                    context = _listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                string token = context.Request.QueryString["connectionToken"] ?? "";
-
-                switch (context.Request.Url.Segments.Last())
-                {
-                    case "negotiate":
-                        Reply(context, new
-                        {
-                            Url = "/signalr", ConnectionToken = Guid.NewGuid().ToString("N"), ConnectionId = Guid.NewGuid().ToString("N"),
-                            KeepAliveTimeout = (double?)null, DisconnectTimeout = 30.0, ConnectionTimeout = 110.0, TryWebSockets = false,
-                            ProtocolVersion = "1.5", TransportConnectTimeout = 5.0, LongPollDelay = 0.0
-                        });
-                        break;
-                    case "connect":
-                    case "reconnect":
-                        context.Response.ContentType = "text/event-stream";
-                        context.Response.SendChunked = true;
-                        _streams[token] = context.Response;
-                        Write(context.Response, "data: initialized\n\n");
-                        Write(context.Response, "data: {\"C\":\"c-0\",\"S\":1,\"M\":[]}\n\n");
-                        break;
-                    case "start":
-                        Reply(context, new { Response = "started" });
-                        break;
-                    case "ping":
-                        Reply(context, new { Response = "pong" });
-                        break;
-                    case "send":
-                        string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                        JObject call = JObject.Parse(Uri.UnescapeDataString(body.Substring("data=".Length).Replace('+', ' ')));
-                        Record(token, (string)call["M"], (JArray)call["A"]);
-                        Reply(context, new { I = (string)call["I"] });
-                        break;
-                    default: // abort
-                        _streams.TryRemove(token, out _);
-                        Registrations.TryRemove(token, out _);
-                        context.Response.Close();
-                        break;
-                }
+                case "negotiate":
+                    Reply(context, new
+                    {
+                        Url = "/signalr", ConnectionToken = Guid.NewGuid().ToString("N"), ConnectionId = Guid.NewGuid().ToString("N"),
+                        KeepAliveTimeout = (double?)null, DisconnectTimeout = 30.0, ConnectionTimeout = 110.0, TryWebSockets = false,
+                        ProtocolVersion = "1.5", TransportConnectTimeout = 5.0, LongPollDelay = 0.0
+                    });
+                    break;
+                case "connect":
+                case "reconnect":
+                    context.Response.ContentType = "text/event-stream";
+                    context.Response.SendChunked = true;
+                    _streams[token] = context.Response;
+                    Write(context.Response, "data: initialized\n\n");
+                    Write(context.Response, "data: {\"C\":\"c-0\",\"S\":1,\"M\":[]}\n\n");
+                    break;
+                case "start":
+                    Reply(context, new { Response = "started" });
+                    break;
+                case "ping":
+                    Reply(context, new { Response = "pong" });
+                    break;
+                case "send":
+                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    JObject call = JObject.Parse(Uri.UnescapeDataString(body.Substring("data=".Length).Replace('+', ' ')));
+                    Record(token, (string)call["M"], (JArray)call["A"]);
+                    Reply(context, new { I = (string)call["I"] });
+                    break;
+                default: // abort
+                    _streams.TryRemove(token, out _);
+                    Registrations.TryRemove(token, out _);
+                    context.Response.Close();
+                    break;
             }
         }
 
@@ -163,8 +145,16 @@ namespace Stubs
         {
             var message = new { C = "c-" + Interlocked.Increment(ref _messageId), M = new[] { new { H = "signHub", M = method, A = args } } };
 
-            if (_streams.TryGetValue(token, out HttpListenerResponse stream))
-                Write(stream, "data: " + JsonConvert.SerializeObject(message) + "\n\n");
+            try
+            {
+                if (_streams.TryGetValue(token, out HttpListenerResponse stream))
+                    Write(stream, "data: " + JsonConvert.SerializeObject(message) + "\n\n");
+            }
+            catch (Exception)
+            {
+                // The client went away without an abort.
+                _streams.TryRemove(token, out _);
+            }
         }
 
         private static void Write(HttpListenerResponse response, string text)

@@ -45,7 +45,7 @@ namespace COApp.Tests
             _hub.Command("sign AB12 invoice");
 
             Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(5000)));
-            Assert.Equal("AB12 invoice", received.Task.Result);
+            Assert.Equal("AB12 invoice", await received.Task);
         }
 
         [Fact]
