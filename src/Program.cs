@@ -39,8 +39,8 @@ namespace COApp
         public event Action<string> SignalRStatus;
 
         /// <summary>
-        /// Returns false if Start has not finished within 5 s. The start task is not cancelled then
-        /// and may still complete later.
+        /// Returns false if Start has not finished within 5 s. The connection is then stopped on a
+        /// worker thread, and Closed hands it to the reconnect loop, as after a failed Start.
         /// </summary>
         public async Task<bool> ConnectAsync(
             string serverUrl,
@@ -126,6 +126,8 @@ namespace COApp
 
                 if (completedTask == timeoutTask)
                 {
+                    HubConnection connection = _connection;
+                    Task.Run(() => connection.Stop());
                     return false;
                 }
 
@@ -167,6 +169,9 @@ namespace COApp
             }
             catch (Exception)
             {
+                // Unregistered, the connection gets no sign requests: stopping it lets Closed
+                // start the reconnect loop, which registers again.
+                _connection.Stop();
             }
         }
 

@@ -33,6 +33,9 @@ namespace Stubs
 
         private int _messageId;
 
+        /// <summary>When set, the next hub call is answered with a hub error and not recorded.</summary>
+        public bool FailNextCall;
+
         public SignHub(int port)
         {
             Start(port);
@@ -77,11 +80,20 @@ namespace Stubs
                 case "send":
                     string body = new StreamReader(context.Request.InputStream).ReadToEnd();
                     JObject call = JObject.Parse(Uri.UnescapeDataString(body.Substring("data=".Length).Replace('+', ' ')));
+
+                    if (FailNextCall)
+                    {
+                        FailNextCall = false;
+                        Reply(context, new { I = (string)call["I"], E = "Lỗi máy chủ" });
+                        break;
+                    }
+
                     Record(token, (string)call["M"], (JArray)call["A"]);
                     Reply(context, new { I = (string)call["I"] });
                     break;
                 default: // abort
-                    _streams.TryRemove(token, out _);
+                    if (_streams.TryRemove(token, out HttpListenerResponse stream))
+                        stream.Close();
                     Registrations.TryRemove(token, out _);
                     context.Response.Close();
                     break;

@@ -66,13 +66,15 @@ namespace COApp.Tests
             Assert.False(await Connect(LocalSignServerTests.FreePort()));
         }
 
-        [Fact]
-        public async Task HubRestart_ClientRegistersAgain()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task HubRestart_ClientRegistersAgain(bool firstRegistrationFails)
         {
             Assert.True(await Connect(_port));
 
             _hub.Stop();
-            _hub = new SignHub(_port);
+            _hub = new SignHub(_port) { FailNextCall = firstRegistrationFails };
 
             for (int i = 0; i < 150 && _hub.Registrations.IsEmpty; i++)
                 await Task.Delay(200);
