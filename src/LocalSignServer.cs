@@ -286,7 +286,7 @@ namespace COApp
         {
             try
             {
-                string clientId = COApp.ClientIdManager.GetClientId();
+                string clientId = ClientIdManager.GetClientId();
 
                 Debug.WriteLine("LocalSignServer ClientId: " + clientId);
 
